@@ -334,8 +334,9 @@ namespace Cobalt.VPilot {
 
             try {
                 broker.SendPrivateMessage(callsign, message);
-            } catch {
-                // vPilot may not be in a state to send private messages.
+            } catch (Exception exception) {
+                // vPilot may not be in a state to send private messages; the companion is told why.
+                SendResult("privateMessageResult", false, FailureDetail(exception, "vPilot could not send the message. Send it from the vPilot window."));
             }
         }
 
@@ -491,6 +492,14 @@ namespace Cobalt.VPilot {
                         case 'n': builder.Append('\n'); break;
                         case 'r': builder.Append('\r'); break;
                         case 't': builder.Append('\t'); break;
+                        case 'u':
+                            if (i + 4 < json.Length && int.TryParse(json.Substring(i + 1, 4), System.Globalization.NumberStyles.AllowHexSpecifier, null, out int code)) {
+                                builder.Append((char)code);
+                                i += 4;
+                            } else {
+                                builder.Append(json[i]);
+                            }
+                            break;
                         default: builder.Append(json[i]); break;
                     }
                     continue;

@@ -24,6 +24,7 @@ namespace VpilotHost {
 
         public void SendPrivateMessage(string to, string message) {
             Console.WriteLine("private message to " + to + ": " + message);
+            if (!connected) throw new NotConnectedException();
         }
 
         public void RequestConnect(string callsign, string typeCode, string selcalCode) {
