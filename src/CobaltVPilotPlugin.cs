@@ -311,8 +311,8 @@ namespace Cobalt.VPilot {
         }
 
         /// <summary>
-        /// Detects commands by substring, not by parsing JSON. The disconnect check comes first,
-        /// because "\"networkConnect\"" with its quotes cannot match inside "networkDisconnect",
+        /// Detects commands by substring, not by parsing JSON. The disconnect check comes first.
+        /// "\"networkConnect\"" with its quotes cannot match inside "networkDisconnect" anyway,
         /// but the order keeps this explicit.
         /// </summary>
         private void HandleLine(string line) {
